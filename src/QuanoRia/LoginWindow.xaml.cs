@@ -23,7 +23,7 @@ namespace QuanoRia
         {
             try
             {
-                AuthBrowser.Navigate("https://auth.example/authorize?api_key=YOUR_API_KEY");
+                AuthBrowser.Navigate(PelsatroAuthService.GetWebLoginUrl(58421));
             }
             catch (Exception ex)
             {

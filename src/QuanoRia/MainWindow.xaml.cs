@@ -1524,9 +1524,13 @@ namespace QuanoRia
                     UseShellExecute = true
                 });
             }
-            catch (Exception ex)
+            catch
             {
-                MessageBox.Show("Varsayılan tarayıcı açılamadı: " + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+                // No default browser: sign in inside the launcher and take the same path as a
+                // browser callback.
+                var loginWindow = new LoginWindow { Owner = this };
+                if (loginWindow.ShowDialog() == true && loginWindow.AuthenticatedProfile != null)
+                    OnLocalAuthReceived(loginWindow.AuthenticatedProfile);
                 return;
             }
 

@@ -39,7 +39,9 @@ namespace QuanoRia.Services
         {
             var currentVer = GetCurrentVersionString();
 
-            var result = await FetchManifestAsync(PrimaryManifestUrl, "VPS Güncelleme Sunucusu (203.0.113.10:8787)", currentVer, ct);
+            // PELSATROMC_UPDATE_URL, when set, takes the primary server's place.
+            var primaryUrl = Environment.GetEnvironmentVariable("PELSATROMC_UPDATE_URL") ?? PrimaryManifestUrl;
+            var result = await FetchManifestAsync(primaryUrl, "VPS Güncelleme Sunucusu (203.0.113.10:8787)", currentVer, ct);
             if (result is not null) return result;
 
             result = await FetchManifestAsync(FallbackManifestUrl, "Web Yedek Sunucusu", currentVer, ct);

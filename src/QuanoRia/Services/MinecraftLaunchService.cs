@@ -71,7 +71,7 @@ namespace QuanoRia.Services
 
                 // 1. Java 21 Kontrolü
                 ProgressChanged?.Invoke(5, "Java 21 runtime kontrol ediliyor...");
-                string javaPath = ResolveJava21Path(config.JavaPath);
+                string javaPath = ResolveJava21Path(config.CustomJavaPath);
                 if (string.IsNullOrEmpty(javaPath))
                 {
                     var res = MessageBox.Show(

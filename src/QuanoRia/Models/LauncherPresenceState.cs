@@ -1,0 +1,9 @@
+namespace QuanoRia.Models
+{
+    public enum LauncherPresenceState
+    {
+        InMenu,
+        Launching,
+        Playing
+    }
+}
