@@ -107,13 +107,21 @@ namespace QuanoRia.Stubs
 
                 var activity = payload!["args"]?["activity"] as JsonObject;
                 _activities.Add((JsonObject?)activity?.DeepClone());
-                await WriteFrameAsync(pipe, 1, new JsonObject
+                try
                 {
-                    ["cmd"] = "SET_ACTIVITY",
-                    ["evt"] = null,
-                    ["data"] = activity?.DeepClone(),
-                    ["nonce"] = payload["nonce"]?.DeepClone()
-                });
+                    await WriteFrameAsync(pipe, 1, new JsonObject
+                    {
+                        ["cmd"] = "SET_ACTIVITY",
+                        ["evt"] = null,
+                        ["data"] = activity?.DeepClone(),
+                        ["nonce"] = payload["nonce"]?.DeepClone()
+                    });
+                }
+                catch (IOException)
+                {
+                    // The launcher may close the pipe right after its next frame (a clear before
+                    // it stops); that frame is still read.
+                }
             }
         }
 
