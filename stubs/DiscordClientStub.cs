@@ -12,7 +12,9 @@ namespace QuanoRia.Stubs
 {
     public sealed class DiscordClientStub : IDisposable
     {
-        private readonly string _pipeName;
+        /// <summary>The first pipe the launcher tries.</summary>
+        private const string PipeName = "discord-ipc-0";
+
         private readonly Func<string, bool> _acceptClientId;
         private readonly CancellationTokenSource _stop = new();
         private readonly BlockingCollection<JsonObject?> _activities = new();
@@ -21,18 +23,14 @@ namespace QuanoRia.Stubs
         private int _connectionCount;
 
         /// <summary>acceptClientId decides which handshakes get READY; the rest are refused.</summary>
-        public DiscordClientStub(Func<string, bool> acceptClientId, string pipeName = "discord-ipc-0")
+        public DiscordClientStub(Func<string, bool> acceptClientId)
         {
-            _pipeName = pipeName;
             _acceptClientId = acceptClientId;
             _listenTask = Task.Run(ListenAsync);
         }
 
         /// <summary>How many connections the stand-in has accepted.</summary>
         public int ConnectionCount => Volatile.Read(ref _connectionCount);
-
-        /// <summary>The client id of the last handshake.</summary>
-        public string? LastClientId { get; private set; }
 
         /// <summary>
         /// Waits for the next SET_ACTIVITY: its "activity" object, or null for a clear.
@@ -53,7 +51,7 @@ namespace QuanoRia.Stubs
         {
             while (!_stop.IsCancellationRequested)
             {
-                using var server = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1,
+                using var server = new NamedPipeServerStream(PipeName, PipeDirection.InOut, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 try
                 {
@@ -83,7 +81,6 @@ namespace QuanoRia.Stubs
         {
             var (op, handshake) = await ReadFrameAsync(pipe);
             var clientId = op == 0 ? handshake?["client_id"]?.GetValue<string>() : null;
-            LastClientId = clientId;
             if (clientId == null || !_acceptClientId(clientId))
             {
                 await WriteFrameAsync(pipe, 2, new JsonObject { ["code"] = 4000, ["message"] = "Invalid Client ID" });
