@@ -107,22 +107,23 @@ namespace QuanoRia.Tests
         }
 
         [Fact]
-        public void NextUpdate_AfterDiscordClosedThePipe_ConnectsAgain()
+        public void NextUpdate_AfterDiscordClosedThePipe_ReportsTheLossAndConnectsAgain()
         {
             using var stub = new DiscordClientStub(id => id == ClientId);
             using var rpc = NewService();
+            var statuses = CollectStatuses(rpc);
             rpc.Initialize(ClientId);
             NextActivity(stub, a => a != null);
+            NextStatus(statuses, s => s.Ok);
 
             stub.DropConnection();
-            var deadline = DateTime.UtcNow + Wait;
-            while (rpc.IsConnected && DateTime.UtcNow < deadline)
-                Thread.Sleep(20);
+            Assert.Equal(("Discord bağlantısı kesildi", false), NextStatus(statuses, _ => true));
             Assert.False(rpc.IsConnected);
             rpc.SetServerStatus("mc.example.org", 3, 10);
 
             var activity = NextActivity(stub, a => a != null)!;
             Assert.Equal("mc.example.org • 3/10 Oyuncu", Text(activity, "state"));
+            Assert.Equal(("Bağlandı • Discord IPC", true), NextStatus(statuses, _ => true));
             Assert.Equal(2, stub.ConnectionCount);
         }
 

@@ -156,7 +156,13 @@ namespace QuanoRia.Services.DiscordSocial
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is JsonException || ex is InvalidOperationException)
             {
-                // The pipe closed or sent something unreadable; the session ends.
+                // The pipe closed or sent something unreadable; the session ends. A connection
+                // that had been ready is reported lost (after Dispose, Report stays silent).
+                if (wasReady)
+                {
+                    _isReady = false;
+                    Report("Discord bağlantısı kesildi", false);
+                }
             }
             finally
             {
