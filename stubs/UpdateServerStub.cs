@@ -1,15 +1,13 @@
 // Stand-in for the launcher's update server: serves on loopback the version manifest that
 // LauncherUpdateService.CheckForUpdateAsync reads, built from the values it was given.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
 namespace QuanoRia.Stubs
 {
-    public sealed class UpdateServerStub : IDisposable
+    public sealed class UpdateServerStub : LoopbackHttpStub
     {
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _manifestJson;
 
         public UpdateServerStub(string latestVersion, string minVersion, bool forceUpdate, string[] changelog,
@@ -25,46 +23,19 @@ namespace QuanoRia.Stubs
                 ["sha256"] = sha256,
                 ["file_size"] = fileSize
             });
-
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            Url = $"http://127.0.0.1:{port}/api/version";
-            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            _listener.Start();
-            _ = ServeAsync();
+            Start();
         }
 
-        public string Url { get; }
+        public string Url => BaseUrl + "/api/version";
 
-        private async Task ServeAsync()
+        protected override async Task AnswerAsync(HttpListenerContext context)
         {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = await _listener.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                var found = context.Request.Url?.AbsolutePath == "/api/version";
-                var body = Encoding.UTF8.GetBytes(found ? _manifestJson : "{}");
-                context.Response.StatusCode = found ? 200 : 404;
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose()
-        {
-            _listener.Close();
+            var found = context.Request.Url?.AbsolutePath == "/api/version";
+            var body = Encoding.UTF8.GetBytes(found ? _manifestJson : "{}");
+            context.Response.StatusCode = found ? 200 : 404;
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
         }
     }
 }

@@ -93,6 +93,62 @@ namespace QuanoRia.Tests
         }
 
         [Fact]
+        public async Task SearchContentAsync_AllSourcesAndTypes_ListsMatchesOfBothCatalogs_MarkingInstalledOnes()
+        {
+            TestCatalog.Use();
+            Touch("shaderpacks", "ComplementaryReimagined_r5.3.zip");
+
+            var results = await _service.SearchContentAsync("complementary", "all", "all", curseForgeApiKey: TestCatalog.CurseForgeApiKey, gameDir: _gameDir);
+
+            Assert.Equal(new[] { ("Modrinth", "complementary-reimagined", "shader", true), ("CurseForge", "complementary-unbound", "shader", false) },
+                results.Select(i => (i.Provider, i.Slug, i.ProjectType, i.IsInstalled)));
+            Assert.Equal("627557", results[1].Id);
+        }
+
+        [Fact]
+        public async Task SearchContentAsync_CurseForgeKeyRefused_StillListsModrinth()
+        {
+            TestCatalog.Use();
+
+            var results = await _service.SearchContentAsync("complementary", "all", "all", curseForgeApiKey: "wrong-key", gameDir: _gameDir);
+
+            Assert.Equal("Modrinth", Assert.Single(results).Provider);
+        }
+
+        [Fact]
+        public async Task InstallItemAsync_ModrinthShaderPackOfAnotherGameVersion_IsWrittenToShaderpacks()
+        {
+            TestCatalog.Use();
+            var item = new ModItem { Id = TestCatalog.Complementary.Id, Slug = TestCatalog.Complementary.Slug, Provider = "Modrinth", ProjectType = "shader" };
+            var progress = new LastProgress();
+
+            Assert.True(await _service.InstallItemAsync(item, _gameDir, TestCatalog.CurseForgeApiKey, progress));
+
+            Assert.Equal(TestCatalog.Complementary.Bytes, File.ReadAllBytes(Path.Combine(_gameDir, "shaderpacks", TestCatalog.Complementary.FileName)));
+            Assert.Equal(100, progress.Value);
+        }
+
+        [Fact]
+        public async Task CurseForgeMod_InstalledAsTheWindowDoes_CanBeInstalledAgainAfterDelete()
+        {
+            TestCatalog.Use();
+            var item = new ModItem { Id = TestCatalog.Jei.Id, Slug = TestCatalog.Jei.Slug, Provider = "CurseForge", ProjectType = "mod" };
+            var progress = new LastProgress();
+
+            item.IsInstalling = true;
+            Assert.True(await _service.InstallItemAsync(item, _gameDir, TestCatalog.CurseForgeApiKey, progress));
+            item.IsInstalled = true;
+
+            Assert.Equal(TestCatalog.Jei.Bytes, File.ReadAllBytes(Path.Combine(_gameDir, "mods", TestCatalog.Jei.FileName)));
+            Assert.Equal(100, progress.Value);
+            Assert.True(_service.DeleteInstalledItem(Assert.Single(_service.GetInstalledItems(_gameDir))));
+            _service.CheckInstalledStatus(new[] { item }, _gameDir);
+
+            Assert.True(item.CanInstall);
+            Assert.Equal((0, "Yükle"), (item.InstallProgress, item.StatusText));
+        }
+
+        [Fact]
         public async Task InstallItemAsync_CurseForgeItemWithNonNumericId_InstallsNothing()
         {
             var item = new ModItem { Id = "not-a-number", Slug = "jei", Provider = "CurseForge", ProjectType = "mod" };
@@ -101,6 +157,14 @@ namespace QuanoRia.Tests
 
             Assert.False(ok);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_gameDir, "mods")));
+        }
+
+        /// <summary>Keeps the last progress reported, at once (Progress&lt;int&gt; would post it later).</summary>
+        private sealed class LastProgress : IProgress<int>
+        {
+            public int Value { get; private set; }
+
+            public void Report(int value) => Value = value;
         }
     }
 }

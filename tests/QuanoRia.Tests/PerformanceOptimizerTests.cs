@@ -123,6 +123,23 @@ namespace QuanoRia.Tests
         }
 
         [Fact]
+        public async Task InstallCuratedModAndShader_DownloadFromModrinth_AndMarkTheItems()
+        {
+            TestCatalog.Use();
+            var sodium = PerformanceOptimizerService.CreateDefaultBoostMods().Single(m => m.Slug == "sodium");
+            var complementary = PerformanceOptimizerService.CreateDefaultShaders().Single(s => s.Slug == "complementary-reimagined");
+
+            Assert.True(await _service.InstallCuratedModAsync(sodium, _gameDir));
+            Assert.Equal(TestCatalog.Complementary.FileName, await _service.InstallCuratedShaderAsync(complementary, _gameDir));
+
+            Assert.True(sodium.IsInstalled && sodium.IsEnabled);
+            Assert.Equal(TestCatalog.Sodium.Bytes, File.ReadAllBytes(sodium.InstalledFilePath));
+            Assert.True(complementary.IsInstalled);
+            Assert.Equal(TestCatalog.Complementary.FileName, complementary.InstalledFileName);
+            Assert.True(File.Exists(Path.Combine(_gameDir, "shaderpacks", complementary.InstalledFileName)));
+        }
+
+        [Fact]
         public void DetectHardwareInfo_RecommendsRamWithinThePageSlider()
         {
             var info = PerformanceOptimizerService.DetectHardwareInfo();

@@ -16,6 +16,9 @@ namespace QuanoRia.Services
         private const string DefaultApiKey = "YOUR_CURSEFORGE_API_KEY";
         private const int MinecraftGameId = 432;
 
+        /// <summary>Read at each call: PELSATROMC_CURSEFORGE_URL points the catalog at another server.</summary>
+        private static string ApiBaseUrl => Environment.GetEnvironmentVariable("PELSATROMC_CURSEFORGE_URL") ?? "https://api.curseforge.com/v1";
+
         /// <summary>
         /// A single client is shared by all instances. Capping the pooled connection lifetime at 2
         /// minutes makes new connections re-resolve DNS. The 15 second timeout applies to every
@@ -67,7 +70,7 @@ namespace QuanoRia.Services
                 var queryStr = !string.IsNullOrWhiteSpace(query)
                     ? $"&searchFilter={Uri.EscapeDataString(query.Trim())}" : "";
 
-                var url = $"https://api.curseforge.com/v1/mods/search?gameId={MinecraftGameId}{classIdStr}{gameVerStr}{queryStr}&pageSize={limit}&sortField=2&sortOrder=desc";
+                var url = $"{ApiBaseUrl}/mods/search?gameId={MinecraftGameId}{classIdStr}{gameVerStr}{queryStr}&pageSize={limit}&sortField=2&sortOrder=desc";
 
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("x-api-key", apiKey);
@@ -161,7 +164,7 @@ namespace QuanoRia.Services
 
                 // Only the first 15 files of the listing are checked. A matching file beyond them
                 // is missed, and the first file is used instead.
-                var url = $"https://api.curseforge.com/v1/mods/{modId}/files?pageSize=15";
+                var url = $"{ApiBaseUrl}/mods/{modId}/files?pageSize=15";
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Add("x-api-key", apiKey);
 
@@ -220,7 +223,7 @@ namespace QuanoRia.Services
                         }
 
                         // 3. Request direct download URL from download-url endpoint
-                        var urlUrl = $"https://api.curseforge.com/v1/mods/{modId}/files/{fileId}/download-url";
+                        var urlUrl = $"{ApiBaseUrl}/mods/{modId}/files/{fileId}/download-url";
                         var urlReq = new HttpRequestMessage(HttpMethod.Get, urlUrl);
                         urlReq.Headers.Add("x-api-key", apiKey);
 

@@ -160,6 +160,8 @@ namespace QuanoRia.Services
                 else if (item.IsInstalled)
                 {
                     item.IsInstalled = false;
+                    item.IsInstalling = false;
+                    item.InstallProgress = 0;
                     item.StatusText = "Yükle";
                 }
             }

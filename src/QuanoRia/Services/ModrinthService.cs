@@ -10,7 +10,8 @@ namespace QuanoRia.Services
     /// </summary>
     public class ModrinthService
     {
-        private const string BaseUrl = "https://api.modrinth.com/v2";
+        /// <summary>Read at each call: PELSATROMC_MODRINTH_URL points the catalog at another server.</summary>
+        private static string BaseUrl => Environment.GetEnvironmentVariable("PELSATROMC_MODRINTH_URL") ?? "https://api.modrinth.com/v2";
 
         /// <summary>
         /// One client for all instances; Modrinth asks every caller for a User-Agent that names it.
@@ -68,22 +69,16 @@ namespace QuanoRia.Services
         }
 
         /// <summary>
-        /// The primary file (else the first) of the newest version for the game version, under the
-        /// loader the project type runs on: Fabric for mods, Iris for shader packs, the game itself
-        /// for resource packs.
+        /// The primary file (else the first) of the newest version. As in the search, only mods are
+        /// limited to Fabric builds for the game version; shader and resource packs take any version.
         /// </summary>
         public async Task<(string? DownloadUrl, string? FileName)> GetDownloadInfoAsync(string slugOrId, string gameVersion = "1.21.4", string projectType = "mod")
         {
             try
             {
-                string loader = projectType switch
-                {
-                    "shader" => "iris",
-                    "resourcepack" => "minecraft",
-                    _ => "fabric"
-                };
-                string url = $"{BaseUrl}/project/{Uri.EscapeDataString(slugOrId)}/version" +
-                    $"?loaders={Uri.EscapeDataString($"[\"{loader}\"]")}&game_versions={Uri.EscapeDataString($"[\"{gameVersion}\"]")}";
+                string url = $"{BaseUrl}/project/{Uri.EscapeDataString(slugOrId)}/version";
+                if (projectType == "mod")
+                    url += $"?loaders={Uri.EscapeDataString("[\"fabric\"]")}&game_versions={Uri.EscapeDataString($"[\"{gameVersion}\"]")}";
 
                 using var response = await HttpClient.GetAsync(url);
                 if (!response.IsSuccessStatusCode) return (null, null);
