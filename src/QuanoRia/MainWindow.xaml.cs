@@ -250,8 +250,9 @@ namespace QuanoRia
         }
 
         /// <summary>
-        /// _isInitializingUi stays true through startup, so the change handlers fired by
-        /// LoadSettingsToUi do not save values back. The finally clears it even if a step throws.
+        /// _isInitializingUi stays true until the settings are on screen, so the change handlers
+        /// fired by LoadSettingsToUi do not save values back. The finally clears it even if a step
+        /// throws.
         /// </summary>
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
@@ -274,6 +275,10 @@ namespace QuanoRia
 
                 // Başlangıçta kaydedilmiş hesapları ve son aktif hesabı geri yükle
                 RestoreSavedAccountsOnStartup();
+
+                // The settings are on screen by now; a change made while the status query waits
+                // must be saved.
+                _isInitializingUi = false;
 
                 // Sunucu çevrimiçi durumunu başlat
                 await RefreshServerStatusAsync();
@@ -2112,7 +2117,7 @@ namespace QuanoRia
                 }
 
                 // Oyun açıldıktan 4sn sonra sunucu sayısını anında yenile
-                Task.Run(async () => {
+                Dispatcher.InvokeAsync(async () => {
                     await Task.Delay(4000);
                     await RefreshServerStatusAsync();
                 });

@@ -62,7 +62,7 @@ namespace QuanoRia.Tests
         }
 
         [Fact]
-        public void LoadConfig_ReplacesAFileThatIsNotJsonWithDefaults()
+        public void LoadConfig_GivesDefaultsForAFileThatIsNotJsonAndKeepsIt()
         {
             WriteSettings("bu bir ayar dosyası değil {");
 
@@ -71,8 +71,19 @@ namespace QuanoRia.Tests
             Assert.Equal(4, config.AllocatedRamGb);
             Assert.Equal(25565, config.ServerPort);
             Assert.Empty(config.SavedAccounts);
-            var saved = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(ConfigFile))!;
-            Assert.Equal("MaxFps", saved.PerformanceProfile);
+            Assert.Equal("bu bir ayar dosyası değil {", File.ReadAllText(ConfigFile));
+        }
+
+        [Fact]
+        public void LoadConfig_DropsANullAccountAndKeepsTheOthers()
+        {
+            WriteSettings("""{ "AllocatedRamGb": 8, "SavedAccounts": [ null, { "Id": "a1", "Username": "Steve", "Email": "steve@example.com", "AccountType": "PelsatroID" } ] }""");
+
+            var config = ConfigService.LoadConfig();
+
+            Assert.Equal(8, config.AllocatedRamGb);
+            Assert.Equal("a1", Assert.Single(config.SavedAccounts).Id);
+            Assert.Equal("a1", Assert.Single(JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(ConfigFile))!.SavedAccounts).Id);
         }
 
         [Fact]

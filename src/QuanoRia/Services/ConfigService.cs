@@ -16,9 +16,9 @@ namespace QuanoRia.Services
         private static readonly string ConfigFile = Path.Combine(ConfigDir, "launcher_settings.json");
 
         /// <summary>
-        /// A missing file, JSON that deserializes to null, or any exception during reading or
-        /// migration falls through to a fresh default config. That default is saved, replacing the
-        /// unreadable file.
+        /// A missing file or JSON that deserializes to null falls through to a fresh default config,
+        /// which is saved. Any exception during reading or migration gives the defaults without
+        /// saving them, so the file that could not be read is kept.
         /// </summary>
         public static LauncherConfig LoadConfig()
         {
@@ -59,8 +59,9 @@ namespace QuanoRia.Services
 
                         // This removal must run before the loop below, because the loop rewrites
                         // every remaining account to PelsatroID. Accounts already typed PelsatroID
-                        // are kept even when their email is blank or ends in @local.
-                        var removedLegacyOrLocalAccounts = config.SavedAccounts.RemoveAll(a =>
+                        // are kept even when their email is blank or ends in @local. Null entries
+                        // are removed too.
+                        var removedLegacyOrLocalAccounts = config.SavedAccounts.RemoveAll(a => a == null ||
                             !string.Equals(a.AccountType, "PelsatroID", StringComparison.OrdinalIgnoreCase) &&
                             (string.IsNullOrWhiteSpace(a.Email) || a.Email.EndsWith("@local", StringComparison.OrdinalIgnoreCase))
                         );
@@ -123,7 +124,10 @@ namespace QuanoRia.Services
                     }
                 }
             }
-            catch { }
+            catch
+            {
+                return new LauncherConfig();
+            }
 
             var defaultConfig = new LauncherConfig();
             SaveConfig(defaultConfig);

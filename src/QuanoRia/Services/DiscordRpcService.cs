@@ -388,6 +388,14 @@ namespace QuanoRia.Services
             try
             {
                 backend?.ClearRichPresence();
+            }
+            catch
+            {
+                // noop
+            }
+
+            try
+            {
                 backend?.Dispose();
             }
             catch

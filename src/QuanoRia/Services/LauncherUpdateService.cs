@@ -31,7 +31,7 @@ namespace QuanoRia.Services
             return ver is null ? "1.0.3" : $"{ver.Major}.{ver.Minor}.{ver.Build}";
         }
 
-        public const string PrimaryManifestUrl = "http://203.0.113.10:8787/api/version";
+        public const string PrimaryManifestUrl = "https://203.0.113.10:8787/api/version";
         public const string FallbackManifestUrl = "https://updates.example/minecraft/api/launcher_update.php";
 
         /// <summary>Yeni güncelleme kontrolü: VPS -> web yedek sunucusu zinciri.</summary>

@@ -58,9 +58,12 @@ namespace QuanoRia.Services
                 Directory.CreateDirectory(librariesDir);
                 Directory.CreateDirectory(nativesRootDir);
 
-                // Launcher açılışında bırakılmış olabilecek, artık hiçbir süreç tarafından
-                // kilitli olmayan eski çalışma dizinlerini (run-*) temizle.
-                CleanupStaleNativeDirs(nativesRootDir);
+                // Launcher açılışında bırakılmış olabilecek eski çalışma dizinlerini (run-*)
+                // yalnızca başka oyun çalışmıyorken temizle.
+                if (activeInstanceCount == 0)
+                {
+                    CleanupStaleNativeDirs(nativesRootDir);
+                }
 
                 // EŞZAMANLI ÇALIŞTIRMALARDA NATIVE DLL ÇAKIŞMASINI ÖNLEMEK İÇİN:
                 // Her başlatma kendi native çıkarma kök dizinini (run-<random> altında) kullanır.
@@ -371,7 +374,12 @@ namespace QuanoRia.Services
                         // Oyun hiç açılamadı — bu örneğin native dizinini hemen temizle.
                         TryDeleteDirectoryQuietly(launchedNativesDir);
 
-                        string errorDetail = errorBuffer.Length > 0 ? errorBuffer.ToString().Trim() : "Java beklenmedik şekilde kapandı.";
+                        string errorDetail;
+                        lock (errorBuffer)
+                        {
+                            errorDetail = errorBuffer.Length > 0 ? errorBuffer.ToString().Trim() : "Java beklenmedik şekilde kapandı.";
+                        }
+                        process.Dispose();
                         LogMessage?.Invoke($"Başlatma Hatası: {errorDetail}");
                         MessageBox.Show($"Minecraft başlatılamadı:\n\n{errorDetail}", "Java Hatası", MessageBoxButton.OK, MessageBoxImage.Error);
                         return false;
@@ -385,6 +393,7 @@ namespace QuanoRia.Services
                             process.Exited += (s, e) =>
                             {
                                 GameExited?.Invoke(pid, launchedUsername);
+                                process.Dispose();
                                 // Dizin kilidinin kalkması için kısa bir süre bekledikten sonra sil.
                                 _ = Task.Run(async () =>
                                 {
@@ -868,6 +877,7 @@ namespace QuanoRia.Services
                 {
                     int total = libsToDownload.Count;
                     int completed = 0;
+                    int failed = 0;
 
                     using var sem = new SemaphoreSlim(16);
                     var downloadTasks = new List<Task>();
@@ -887,7 +897,10 @@ namespace QuanoRia.Services
                                 int percent = 30 + (int)(15.0 * c / total);
                                 ProgressChanged?.Invoke(percent, $"Kütüphaneler indiriliyor: {c}/{total}...");
                             }
-                            catch { }
+                            catch
+                            {
+                                Interlocked.Increment(ref failed);
+                            }
                             finally
                             {
                                 sem.Release();
@@ -895,6 +908,10 @@ namespace QuanoRia.Services
                         }));
                     }
                     await Task.WhenAll(downloadTasks);
+                    if (failed > 0)
+                    {
+                        LogMessage?.Invoke($"{failed} adet kütüphane indirilemedi.");
+                    }
                 }
             }
             catch (Exception ex)
@@ -978,6 +995,7 @@ namespace QuanoRia.Services
                     {
                         int total = assetsToDownload.Count;
                         int completed = 0;
+                        int failed = 0;
                         LogMessage?.Invoke($"{total} adet oyun kaynağı indiriliyor...");
 
                         using var sem = new SemaphoreSlim(24); // Aynı anda en fazla 24 dosya paralel indir
@@ -1001,7 +1019,10 @@ namespace QuanoRia.Services
                                         ProgressChanged?.Invoke(percent, $"Kaynaklar yükleniyor: {c}/{total} (%{percent})...");
                                     }
                                 }
-                                catch { }
+                                catch
+                                {
+                                    Interlocked.Increment(ref failed);
+                                }
                                 finally
                                 {
                                     sem.Release();
@@ -1009,6 +1030,10 @@ namespace QuanoRia.Services
                             }));
                         }
                         await Task.WhenAll(downloadTasks);
+                        if (failed > 0)
+                        {
+                            LogMessage?.Invoke($"{failed} adet oyun kaynağı indirilemedi.");
+                        }
                     }
                 }
             }
