@@ -876,10 +876,10 @@ namespace QuanoRia
                     
                     // For "custom", each box that parses as a number is saved; a box that does not
                     // parse keeps its old value.
-                    if (TxtResWidth != null && int.TryParse(TxtResWidth.Text, out int wC))
-                        _config.ResolutionWidth = wC;
-                    if (TxtResHeight != null && int.TryParse(TxtResHeight.Text, out int hC))
-                        _config.ResolutionHeight = hC;
+                    if (TxtResWidth != null && int.TryParse(TxtResWidth.Text, out int customWidth))
+                        _config.ResolutionWidth = customWidth;
+                    if (TxtResHeight != null && int.TryParse(TxtResHeight.Text, out int customHeight))
+                        _config.ResolutionHeight = customHeight;
                 }
                 else
                 {

@@ -223,8 +223,8 @@ namespace QuanoRia.Services
                         }
 
                         // 3. Request direct download URL from download-url endpoint
-                        var urlUrl = $"{ApiBaseUrl}/mods/{modId}/files/{fileId}/download-url";
-                        var urlReq = new HttpRequestMessage(HttpMethod.Get, urlUrl);
+                        var downloadUrlEndpoint = $"{ApiBaseUrl}/mods/{modId}/files/{fileId}/download-url";
+                        var urlReq = new HttpRequestMessage(HttpMethod.Get, downloadUrlEndpoint);
                         urlReq.Headers.Add("x-api-key", apiKey);
 
                         var urlResp = await HttpClient.SendAsync(urlReq);

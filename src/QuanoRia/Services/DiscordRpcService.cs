@@ -104,8 +104,8 @@ namespace QuanoRia.Services
                 {
                     // Only successful IPC statuses get the backend name appended; failure messages
                     // pass through unchanged.
-                    var suffix = isOk ? $"{status} • {ipc.BackendName}" : status;
-                    EmitStatus(suffix, isOk);
+                    var text = isOk ? $"{status} • {ipc.BackendName}" : status;
+                    EmitStatus(text, isOk);
                 };
                 // The IPC backend is kept even if Initialize reports trouble, so later
                 // UpdatePresence calls still reach it.
@@ -345,10 +345,10 @@ namespace QuanoRia.Services
                             // leaves 111 characters for the detail. The detail always keeps at
                             // least 16 characters, even with a long suffix.
                             var reservedWidth = Math.Max(16, 128 - suffix.Length - 3);
-                            var room = trimmed.Length <= reservedWidth
+                            var detail = trimmed.Length <= reservedWidth
                                 ? trimmed
                                 : trimmed[..(reservedWidth - 1)].TrimEnd() + "…";
-                            activity.State = $"{room} • {suffix}";
+                            activity.State = $"{detail} • {suffix}";
                         }
                         else if (_hasServerStatus && _serverOnline)
                         {

@@ -205,14 +205,14 @@ namespace QuanoRia.Services
 
                 // Önce oyun oturumu kaydedilir, ardından istemci tek kullanımlık join_token ile giriş yapar.
                 ProgressChanged?.Invoke(90, "Pelsatro Auth (PC) oturumu ve join_token doğrulanıyor...");
-                var (issRegistered, issReturnedToken, returnedUuid, regStatus) = await PelsatroAuthService.RegisterGameSessionAsync(username, launcherToken, user.Email);
-                if (issRegistered)
+                var (sessionRegistered, sessionToken, returnedUuid, regStatus) = await PelsatroAuthService.RegisterGameSessionAsync(username, launcherToken, user.Email);
+                if (sessionRegistered)
                 {
-                    if (!string.IsNullOrWhiteSpace(issReturnedToken))
+                    if (!string.IsNullOrWhiteSpace(sessionToken))
                     {
-                        launcherToken = issReturnedToken;
+                        launcherToken = sessionToken;
                         gameAccessToken = launcherToken;
-                        TokenUpgraded?.Invoke(username, issReturnedToken);
+                        TokenUpgraded?.Invoke(username, sessionToken);
                     }
                     if (!string.IsNullOrWhiteSpace(returnedUuid))
                     {
