@@ -57,7 +57,7 @@ namespace QuanoRia
                     Timeout = TimeSpan.FromMilliseconds(450)
                 };
 
-                var response = http.GetAsync($"http://127.0.0.1:{58421}/show")
+                var response = http.GetAsync("http://127.0.0.1:58421/show")
                     .GetAwaiter()
                     .GetResult();
 
@@ -116,7 +116,7 @@ namespace QuanoRia
         {
             try
             {
-                string log = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{source}]\n{ex.ToString()}\n\nInnerException:\n{ex.InnerException}\n-----------------------------------\n";
+                string log = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{source}]\n{ex}\n\nInnerException:\n{ex.InnerException}\n-----------------------------------\n";
                 // The relative path resolves against the current working directory. Any failure
                 // here is swallowed so that logging never throws inside a crash handler.
                 System.IO.File.AppendAllText("crash.log", log);

@@ -42,7 +42,7 @@ namespace QuanoRia
             string url = e.Uri?.ToString() ?? "";
             
             // Eğer bizim auth-service sayfalarından birine gidiyorsa loading overlay gizle
-            if ((url.Contains("authorize.php") || url.Contains("login.php")))
+            if (url.Contains("authorize.php") || url.Contains("login.php"))
             {
                 LoadingOverlay.Visibility = Visibility.Collapsed;
             }

@@ -2637,7 +2637,7 @@ namespace QuanoRia
                 var requiredMods = new[] { "sodium", "iris" };
                 foreach (string reqSlug in requiredMods)
                 {
-                    var req = System.Linq.Enumerable.FirstOrDefault(BoostModItems, m => m.Slug == reqSlug);
+                    var req = BoostModItems.FirstOrDefault(m => m.Slug == reqSlug);
                     if (req != null)
                     {
                         if (!req.IsInstalled)
